@@ -106,7 +106,7 @@ namespace Microsoft.EnterpriseManagement.Monitoring
     public class MonitoringAlertCriteria
     {
         private static readonly Regex IdEquals = new Regex(@"^\s*Id\s*=\s*'((?:[^']|'')*)'\s*$");
-        private readonly string id;
+        private readonly Guid? id;
 
         public MonitoringAlertCriteria(string criteria)
         {
@@ -115,12 +115,12 @@ namespace Microsoft.EnterpriseManagement.Monitoring
             {
                 throw new ArgumentException("Unsupported alert criteria: " + criteria);
             }
-            id = match.Groups[1].Value.Replace("''", "'");
+            id = Guid.TryParse(match.Groups[1].Value.Replace("''", "'"), out Guid value) ? value : null;
         }
 
         internal bool Matches(MonitoringAlert alert)
         {
-            return Guid.TryParse(id, out Guid value) && alert.Id == value;
+            return alert.Id == id;
         }
     }
 
