@@ -92,14 +92,6 @@ namespace Microsoft.EnterpriseManagement.Common
     }
 }
 
-namespace Microsoft.EnterpriseManagement.Configuration
-{
-    // Only named by the program, as the element type of a collection that it never fills.
-    public class SystemMonitoringClass
-    {
-    }
-}
-
 namespace Microsoft.EnterpriseManagement.Monitoring
 {
     // Selects alerts by the one expression the program builds: Id = '<alert id>', each ' doubled.

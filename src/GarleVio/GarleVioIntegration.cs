@@ -4,7 +4,6 @@ using System.Security;
 using System.Collections.ObjectModel;
 using Microsoft.EnterpriseManagement;
 using Microsoft.EnterpriseManagement.Common;
-using Microsoft.EnterpriseManagement.Configuration;
 using Microsoft.EnterpriseManagement.Monitoring;
 
 namespace GarleVio
@@ -16,7 +15,6 @@ namespace GarleVio
             GarleVioIntegration apScom2007Integration = new GarleVioIntegration();
             try
             {
-                Collection<SystemMonitoringClass> monitors = new Collection<SystemMonitoringClass>();
                 ManagementGroup mg;
                 bool logContext = bool.Parse(args[0]);
                 bool simpleLogin = bool.Parse(args[1]);
