@@ -68,26 +68,26 @@ namespace GarleVio
                     }
                 }
 
-                bool validateView = serverName == null || serverName.Length <= 0;
+                bool misconfigured = serverName == null || serverName.Length <= 0;
 
                 if (!simpleLogin)
                 {
-                    validateView = validateView || domain == null || domain.Length <= 0;
-                    validateView = validateView || userName == null || userName.Length <= 0;
-                    validateView = validateView || password == null || password.Length <= 0;
-                    validateView = validateView || action == null || action.Length <= 0;
+                    misconfigured = misconfigured || domain == null || domain.Length <= 0;
+                    misconfigured = misconfigured || userName == null || userName.Length <= 0;
+                    misconfigured = misconfigured || password == null || password.Length <= 0;
+                    misconfigured = misconfigured || action == null || action.Length <= 0;
                     if (action.Equals("getAlertProperty"))
                     {
-                        validateView = validateView || alertProperty == null || alertProperty.Length <= 0;
+                        misconfigured = misconfigured || alertProperty == null || alertProperty.Length <= 0;
                     }
                     else
                     {
-                        validateView = validateView || historyComment == null || historyComment.Length <= 0;
+                        misconfigured = misconfigured || historyComment == null || historyComment.Length <= 0;
                     }
 
                 }
 
-				if (validateView)
+				if (misconfigured)
                 {
                     string message = Environment.NewLine +
                         "One of the following is not configured correctly to develop a connection:" +
