@@ -26,7 +26,7 @@ namespace GarleVio
                 string action = args[7];
                 string historyComment = null;
                 string alertProperty = null;
-                object updateValue = null;
+                string updateValue = null;
                 string owner = null;
 
                     if (action.Equals("getAlertProperty"))
@@ -163,7 +163,7 @@ namespace GarleVio
                             {
                                 if (action.Equals("updateResolutionState"))
                                 {
-                                    monitoringAlert.ResolutionState = byte.Parse((string)updateValue);
+                                    monitoringAlert.ResolutionState = byte.Parse(updateValue);
                                     if (owner != null && !owner.Equals(""))
                                     {
                                         monitoringAlert.Owner = owner;
@@ -171,7 +171,7 @@ namespace GarleVio
                                 }
                                 else if (action.Equals("updateTicketId"))
                                 {
-                                    monitoringAlert.TicketId = (string)updateValue;
+                                    monitoringAlert.TicketId = updateValue;
                                 }
                                 else if (action.StartsWith("updateCustom"))
                                 {
@@ -218,47 +218,47 @@ namespace GarleVio
         }
 
 
-        private void setCustomFields(String action, MonitoringAlert alert, object updateValue)
+        private void setCustomFields(String action, MonitoringAlert alert, string updateValue)
         {
             if (action.Equals("updateCustom1"))
             {
-                alert.CustomField1 = (string)updateValue;
+                alert.CustomField1 = updateValue;
             }
             else if (action.Equals("updateCustom2"))
             {
-                alert.CustomField2 = (string)updateValue;
+                alert.CustomField2 = updateValue;
             }
             else if (action.Equals("updateCustom3"))
             {
-                alert.CustomField3 = (string)updateValue;
+                alert.CustomField3 = updateValue;
             }
             else if (action.Equals("updateCustom4"))
             {
-                alert.CustomField4 = (string)updateValue;
+                alert.CustomField4 = updateValue;
             }
             else if (action.Equals("updateCustom5"))
             {
-                alert.CustomField5 = (string)updateValue;
+                alert.CustomField5 = updateValue;
             }
             else if (action.Equals("updateCustom6"))
             {
-                alert.CustomField6 = (string)updateValue;
+                alert.CustomField6 = updateValue;
             }
             else if (action.Equals("updateCustom7"))
             {
-                alert.CustomField7 = (string)updateValue;
+                alert.CustomField7 = updateValue;
             }
             else if (action.Equals("updateCustom8"))
             {
-                alert.CustomField8 = (string)updateValue;
+                alert.CustomField8 = updateValue;
             }
             else if (action.Equals("updateCustom9"))
             {
-                alert.CustomField9 = (string)updateValue;
+                alert.CustomField9 = updateValue;
             }
             else if (action.Equals("updateCustom10"))
             {
-                alert.CustomField10 = (string)updateValue;
+                alert.CustomField10 = updateValue;
             }
         }
     }
